@@ -103,7 +103,7 @@ namespace KerbalOverEngineering.Options {
             Type result = assembly == null ? null : assembly.GetType(type, false);
             // Returns null when the assembly, the type or an overload with exactly these parameter
             // types is missing. Public, private, instance and static methods all count.
-            return result == null ? null : result.GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static, null, args, null);
+            return result == null ? null : result.GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.FlattenHierarchy, null, args, null);
         }
         public static string ParallaxProblem(Assembly assembly, string feature) {
             if (assembly == null) return "ParallaxContinued is missing";
@@ -129,7 +129,7 @@ namespace KerbalOverEngineering.Options {
             var parameters = new[] {"GameDatabase+TextureInfo", "System.Boolean", "UnityEngine.Vector2", "System.String", "System.Boolean"};
             // Parameters are matched by full-name strings, so no compile-time reference to those
             // types is needed. SingleOrDefault throws if two overloads match.
-            return type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).SingleOrDefault(m => m.Name == "DDSToTexture" && m.ReturnType == typeof(void) && m.GetParameters().Select(p => p.ParameterType.FullName).SequenceEqual(parameters));
+            return type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.FlattenHierarchy).SingleOrDefault(m => m.Name == "DDSToTexture" && m.ReturnType == typeof(void) && m.GetParameters().Select(p => p.ParameterType.FullName).SequenceEqual(parameters));
         }
         public static string IndexedBiomeProblem(Type provider) {
             // Both the full type name and the assembly name must match.

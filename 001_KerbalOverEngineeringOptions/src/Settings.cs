@@ -103,8 +103,8 @@ namespace KerbalOverEngineering.Options
 
             private string CheckFeature(Feature feature)
             {
-                // Every feature needs the game assembly, whatever its requirement.
-                string problem = AssemblyProblem("Assembly-CSharp");
+                // Every feature needs the pinned game assembly, whatever its requirement.
+                string problem = AssemblyProblem("Assembly-CSharp", "4b449f28-41f8-4227-adfa-ad3149c8fdba");
                 if (problem != null) return problem;
                 problem = AssemblyProblem("0Harmony");
                 // A missing Harmony is tolerated only for these requirements. Their own checks
@@ -156,9 +156,6 @@ namespace KerbalOverEngineering.Options
                         // EVE and EveD3D11 share the managed check. Only EveD3D11 also needs
                         // Direct3D 11.
                         return feature.Requirement == "EveD3D11" ? Direct3D() : null;
-                    case "ParallaxTopology":
-                        if (Environment.OSVersion.Platform != PlatformID.Win32NT || IntPtr.Size != 8) return "Windows x64 native kernel required";
-                        return ParallaxTopologyContract.Check(Array.Find(assemblies, a => a.GetName().Name == "ParallaxContinued"));
                     case "EveVisual": return Direct3D() ?? AssemblyProblem("Atmosphere");
                     case "ScattererD3D11": return Direct3D() ?? AssemblyProblem("scatterer");
                     case "Parallax":

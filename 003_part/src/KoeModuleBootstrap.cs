@@ -3,6 +3,7 @@ using System.Reflection;
 using UnityEngine;
 using KerbalOverEngineering.Options;
 
+[KSPAddon(KSPAddon.Startup.Instantly, true)]
 public sealed class KoeModuleBootstrap : MonoBehaviour
 {
     public void Awake()

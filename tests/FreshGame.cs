@@ -6,38 +6,71 @@ namespace KerbalOverEngineering.Tests
 {
     /// <summary>
     /// Runs a test body in a new AppDomain, as at a new game start: the options core's static state, the loaded
-    /// assemblies and the engine stand-in's objects start anew, in an empty game folder of their own.
+    /// assemblies and the engine stand-in's objects start anew. The game folder is a new empty one, or the given one.
     /// </summary>
     public sealed class FreshGame : MarshalByRefObject
     {
-        /// <summary>All that the game logged so far.</summary>
-        public static StringWriter Log;
         public static string Root { get { return KSPUtil.ApplicationRootPath; } }
+        public static string ConfigText { get { return File.ReadAllText(Path.Combine(Root, "GameData/KerbalOverEngineering/Options.cfg")); } }
 
-        public static void Run(Action body)
+        /// <summary>Returns all that the game logged.</summary>
+        public static string Run(Action body, string root = null)
         {
+            bool temporary = root == null;
+            root = root ?? NewFolder();
             var domain = AppDomain.CreateDomain("game", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
                 var game = (FreshGame)domain.CreateInstanceAndUnwrap(typeof(FreshGame).Assembly.FullName, typeof(FreshGame).FullName);
-                string failure = game.Start(body);
-                if (failure != null) throw new XunitException(failure);
+                string failure, log = game.Start(body, root, out failure);
+                if (failure != null) throw new XunitException(failure + Environment.NewLine + "Game log:" + Environment.NewLine + log);
+                return log;
             }
-            finally { AppDomain.Unload(domain); }
+            finally
+            {
+                AppDomain.Unload(domain);
+                if (temporary) Directory.Delete(root, true);
+            }
         }
 
-        private string Start(Action body)
+        /// <summary>Runs in a new game folder that holds the given options file and KSPCommunityFixes settings.</summary>
+        public static string RunWith(Action body, string config, string kspcfSettings = null)
+        {
+            string root = NewFolder();
+            try
+            {
+                if (config != null) Write(root, "GameData/KerbalOverEngineering/Options.cfg", config);
+                if (kspcfSettings != null) Write(root, "GameData/KSPCommunityFixes/Settings.cfg", kspcfSettings);
+                return Run(body, root);
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        public static void Write(string root, string relative, string text)
+        {
+            string path = Path.Combine(root, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+        }
+
+        public static string NewFolder()
         {
             string root = Path.Combine(Path.GetTempPath(), "koe-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(root, "GameData"));
+            return root;
+        }
+
+        private string Start(Action body, string root, out string failure)
+        {
             KSPUtil.ApplicationRootPath = root + Path.DirectorySeparatorChar;
             // The game loads Harmony from GameData before any add-on starts.
             typeof(HarmonyLib.Harmony).ToString();
-            Log = new StringWriter();
-            Console.SetOut(Log);
-            try { body(); return null; }
-            catch (Exception exception) { return exception + Environment.NewLine + "Game log:" + Environment.NewLine + Log; }
-            finally { Directory.Delete(root, true); }
+            var log = new StringWriter();
+            Console.SetOut(log);
+            failure = null;
+            try { body(); }
+            catch (Exception exception) { failure = exception.ToString(); }
+            return log.ToString();
         }
     }
 }

@@ -30,6 +30,7 @@ namespace KerbalOverEngineering.Options
         /// </summary>
         private byte[] loadedFile;
         private bool visible, dirty;
+        private Dictionary<string, string> notices;
 
         public void Awake()
         {
@@ -38,6 +39,7 @@ namespace KerbalOverEngineering.Options
             // Settings.ConfigPath before it is read.
             Settings.Enabled("Stock.ExhaustSync");
             Load();
+            notices = ModVersionNotices.Collect();
             GameEvents.onGUIApplicationLauncherReady.Add(AddButton);
             GameEvents.onGUIApplicationLauncherDestroyed.Add(RemoveButton);
             // If the launcher is already ready, its ready event has fired, so the button is added
@@ -211,6 +213,8 @@ namespace KerbalOverEngineering.Options
             foreach (string ownerGroup in groups) if (GUILayout.Toggle(selected == ownerGroup, ownerGroup, GUI.skin.button)) selected = ownerGroup;
             GUILayout.EndVertical();
             scroll = GUILayout.BeginScrollView(scroll);
+            string notice;
+            if (notices.TryGetValue(selected, out notice)) GUILayout.Label(notice);
             foreach (var feature in Catalog.Features.Where(f => f.Group == selected))
             {
                 bool before = values[feature.Key], liveValue, live = LiveOptions.TryGet(feature.Key, out liveValue);

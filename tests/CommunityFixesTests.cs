@@ -27,7 +27,7 @@ namespace KerbalOverEngineering.Tests
         [Fact]
         public void WithKspcfStockLoadersDefaultOffAndKspcfFixesWaitForItsPatches()
         {
-            FreshGame.RunWith(WithKspcf, null, "KSPCFFastLoader = true\nPatchA = true\n");
+            FreshGame.RunWith(WithKspcf, FreshGame.KspcfSettings, "KSPCFFastLoader = true\nPatchA = true\n");
         }
 
         static void WithKspcf()

@@ -11,7 +11,7 @@ namespace KerbalOverEngineering.Tests
         [Fact]
         public void OnInTheFileIsOnAndOffOrMissingIsOff()
         {
-            FreshGame.RunWith(OnOffMissing, "schemaVersion = 1\n[Stock]\nExhaustSync = true\nDeltaVLookup = false\n");
+            FreshGame.RunWith(OnOffMissing, FreshGame.Options, "schemaVersion = 1\n[Stock]\nExhaustSync = true\nDeltaVLookup = false\n");
         }
 
         static void OnOffMissing()
@@ -25,7 +25,7 @@ namespace KerbalOverEngineering.Tests
         [Fact]
         public void ACompatibilityReasonTurnsAnEnabledFeatureOffAndIsLoggedOnce()
         {
-            string log = FreshGame.RunWith(HeldBackByKspcf, "schemaVersion = 1\n[Stock]\nDdsPrefetch = true\n", "KSPCFFastLoader = true\n");
+            string log = FreshGame.RunWith(HeldBackByKspcf, FreshGame.Options, "schemaVersion = 1\n[Stock]\nDdsPrefetch = true\n", FreshGame.KspcfSettings, "KSPCFFastLoader = true\n");
             Assert.Single(Regex.Matches(log, "Stock.DdsPrefetch disabled: KSPCF fast loader replaces the stock loader"));
         }
 

@@ -11,7 +11,7 @@ namespace KerbalOverEngineering.Tests
     public sealed class FreshGame : MarshalByRefObject
     {
         public static string Root { get { return KSPUtil.ApplicationRootPath; } }
-        public static string ConfigText { get { return File.ReadAllText(Path.Combine(Root, "GameData/KerbalOverEngineering/Options.cfg")); } }
+        public static string ConfigText { get { return File.ReadAllText(Path.Combine(Root, Options)); } }
 
         /// <summary>Returns all that the game logged.</summary>
         public static string Run(Action body, string root = null)
@@ -33,14 +33,15 @@ namespace KerbalOverEngineering.Tests
             }
         }
 
-        /// <summary>Runs in a new game folder that holds the given options file and KSPCommunityFixes settings.</summary>
-        public static string RunWith(Action body, string config, string kspcfSettings = null)
+        public const string Options = "GameData/KerbalOverEngineering/Options.cfg", KspcfSettings = "GameData/KSPCommunityFixes/Settings.cfg";
+
+        /// <summary>Runs in a new game folder that holds the given files: a path under the folder, then its text.</summary>
+        public static string RunWith(Action body, params string[] files)
         {
             string root = NewFolder();
             try
             {
-                if (config != null) Write(root, "GameData/KerbalOverEngineering/Options.cfg", config);
-                if (kspcfSettings != null) Write(root, "GameData/KSPCommunityFixes/Settings.cfg", kspcfSettings);
+                for (int index = 0; index < files.Length; index += 2) Write(root, files[index], files[index + 1]);
                 return Run(body, root);
             }
             finally { Directory.Delete(root, true); }

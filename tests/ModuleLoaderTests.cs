@@ -43,7 +43,7 @@ namespace KerbalOverEngineering.Tests
         [Fact]
         public void WithTheFeatureOffTheModuleIsNotLoaded()
         {
-            FreshGame.RunWith(FeatureOff, "schemaVersion = 1\n[Stock]\nFlightUiLifecycle = false\n");
+            FreshGame.RunWith(FeatureOff, FreshGame.Options, "schemaVersion = 1\n[Stock]\nFlightUiLifecycle = false\n");
         }
 
         static void FeatureOff()
@@ -110,7 +110,7 @@ namespace KerbalOverEngineering.Tests
         [Fact]
         public void AKspcfGroupModuleStartsOnceKspcfIsReady()
         {
-            FreshGame.RunWith(StartsWhenReady, null, "PatchA = true\n");
+            FreshGame.RunWith(StartsWhenReady, FreshGame.KspcfSettings, "PatchA = true\n");
         }
 
         static void StartsWhenReady()

@@ -57,7 +57,7 @@ namespace KerbalOverEngineering.Tests
         [InlineData("schemaVersion = 1\n[Stock]\nExhaustSync = true\nDeltaVLookup = true\nDeltaVLookup = true\n", "Stock.DeltaVLookup", "Stock.ExhaustSync")]
         public void AnEntryOfUnknownMeaningLeavesItsFeaturesOff(string file, string off, string on)
         {
-            string log = FreshGame.RunWith(Start, file);
+            string log = FreshGame.RunWith(Start, FreshGame.Options, file);
             Assert.Contains("[KOE Options] " + off + "=False; Disabled or missing in config", log);
             if (on != null) Assert.Contains("[KOE Options] " + on + "=True", log);
         }

@@ -47,7 +47,7 @@ namespace KerbalOverEngineering.Tests
             finally { Directory.Delete(root, true); }
         }
 
-        public static void Write(string root, string relative, string text)
+        private static void Write(string root, string relative, string text)
         {
             string path = Path.Combine(root, relative);
             Directory.CreateDirectory(Path.GetDirectoryName(path));

@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using UnityEngine;
-
 namespace KerbalOverEngineering.Options
 {
     public sealed class Feature

@@ -13,23 +13,29 @@ namespace KerbalOverEngineering.Tests
         public static string Root { get { return KSPUtil.ApplicationRootPath; } }
         public static string ConfigText { get { return File.ReadAllText(Path.Combine(Root, Options)); } }
 
+        /// <summary>Mono's AppDomain.CreateDomain can fail when two threads call it at once, so games run one at a time.</summary>
+        private static readonly object gate = new object();
+
         /// <summary>Returns all that the game logged.</summary>
         public static string Run(Action body, string root = null)
         {
             bool temporary = root == null;
             root = root ?? NewFolder();
-            var domain = AppDomain.CreateDomain("game", null, AppDomain.CurrentDomain.SetupInformation);
-            try
+            lock (gate)
             {
-                var game = (FreshGame)domain.CreateInstanceAndUnwrap(typeof(FreshGame).Assembly.FullName, typeof(FreshGame).FullName);
-                string failure, log = game.Start(body, root, out failure);
-                if (failure != null) throw new XunitException(failure + Environment.NewLine + "Game log:" + Environment.NewLine + log);
-                return log;
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-                if (temporary) Directory.Delete(root, true);
+                var domain = AppDomain.CreateDomain("game", null, AppDomain.CurrentDomain.SetupInformation);
+                try
+                {
+                    var game = (FreshGame)domain.CreateInstanceAndUnwrap(typeof(FreshGame).Assembly.FullName, typeof(FreshGame).FullName);
+                    string failure, log = game.Start(body, root, out failure);
+                    if (failure != null) throw new XunitException(failure + Environment.NewLine + "Game log:" + Environment.NewLine + log);
+                    return log;
+                }
+                finally
+                {
+                    AppDomain.Unload(domain);
+                    if (temporary) Directory.Delete(root, true);
+                }
             }
         }
 

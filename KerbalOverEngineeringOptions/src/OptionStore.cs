@@ -53,7 +53,7 @@ namespace KerbalOverEngineering.Options
             text.AppendLine("// KOE optional fixes. true/false; restart the game after editing.");
             text.AppendLine("// Generated only when absent. Delete this file to detect dependencies again.");
             text.AppendLine("// Existing files are never rewritten. Unknown/missing/invalid options are disabled.");
-            text.AppendLine("schemaVersion = " + 1);
+            text.AppendLine("schemaVersion = " + Catalog.SchemaVersion);
             string currentGroup = null;
             foreach (var feature in Catalog.Features)
             {
@@ -113,7 +113,7 @@ namespace KerbalOverEngineering.Options
             string version;
             // A missing, different or duplicated schema version leaves every feature at false
             // rather than reading values from an unknown layout.
-            if (!values.TryGetValue("schemaVersion", out version) || version != 1.ToString() || duplicates.Contains("schemaVersion")) return;
+            if (!values.TryGetValue("schemaVersion", out version) || version != Catalog.SchemaVersion.ToString() || duplicates.Contains("schemaVersion")) return;
             foreach (var feature in Catalog.Features)
             {
                 string value; bool parsed;

@@ -92,7 +92,7 @@ namespace KerbalOverEngineering.Options {
                 i += operand;
             }
             // The result is 64 lowercase hex characters.
-            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes((text).ToString()))).Replace("-", "").ToLowerInvariant();
+            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text.ToString()))).Replace("-", "").ToLowerInvariant();
         }
         public static void Require(MethodBase method, string expected) {
             if (Fingerprint(method) != expected) throw new NotSupportedException("Mod algorithm changed: " + method.DeclaringType.FullName + "." + method.Name);

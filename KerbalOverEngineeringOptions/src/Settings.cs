@@ -127,16 +127,14 @@ namespace KerbalOverEngineering.Options
                             ?? (Environment.OSVersion.Platform != PlatformID.Win32NT || IntPtr.Size != 8 ? "Windows x64 required" : FileProblem("UnityPlayer.dll", "e661981f033e2f1d32db6e44d43c0e0c1783b4cb3115caf393e7722673473317"));
                     case "FreeIva": return AssemblyProblem("FreeIva", "44f85c42-e554-4c92-842c-629cde208456");
                     case "KSPCF":
-                        return (AssemblyProblem("KSPCommunityFixes") ?? FileProblem("GameData/KSPCommunityFixes/Plugins/KSPCommunityFixes.dll", "e08ebbec7ab34f4f7ff56d6e900051bb0d259a4bc092881d7db3ca2f9f2e9a11"));
+                        return AssemblyProblem("KSPCommunityFixes") ?? FileProblem("GameData/KSPCommunityFixes/Plugins/KSPCommunityFixes.dll", "e08ebbec7ab34f4f7ff56d6e900051bb0d259a4bc092881d7db3ca2f9f2e9a11");
                     case "KspCfCompute":
                         // Checks run in order: Direct3D 11, then compute shader support, then the
                         // exact KSPCommunityFixes version and file hash. The first problem found
                         // is returned.
-                        string gpu = Direct3D();
-                        if (gpu == null) gpu = SystemInfo.supportsComputeShaders ? null : "Compute shaders required";
-                        if (gpu == null) gpu = AssemblyProblem("KSPCommunityFixes", "62bb7f54-2099-4f40-9a34-377c091e8538")
+                        return Direct3D() ?? (SystemInfo.supportsComputeShaders ? null : "Compute shaders required")
+                            ?? AssemblyProblem("KSPCommunityFixes", "62bb7f54-2099-4f40-9a34-377c091e8538")
                             ?? FileProblem("GameData/KSPCommunityFixes/Plugins/KSPCommunityFixes.dll", "e08ebbec7ab34f4f7ff56d6e900051bb0d259a4bc092881d7db3ca2f9f2e9a11");
-                        return gpu;
                     case "Waterfall":
                         return AssemblyProblem("Waterfall")
                             ?? FileProblem("GameData/Waterfall/Plugins/Waterfall.dll", "e68ec4b2cd7f65637a815b782f729ba7395ed78a2cde19dfd2d819e9a9913f0d");
@@ -144,9 +142,7 @@ namespace KerbalOverEngineering.Options
                         if (Environment.OSVersion.Platform != PlatformID.Win32NT || IntPtr.Size != 8) return "Windows x64 required";
                         return FileProblem("UnityPlayer.dll", "e661981f033e2f1d32db6e44d43c0e0c1783b4cb3115caf393e7722673473317");
                     case "UnityD3D11":
-                        string native = Direct3D();
-                        if (native == null) native = FileProblem("UnityPlayer.dll", "e661981f033e2f1d32db6e44d43c0e0c1783b4cb3115caf393e7722673473317");
-                        return native;
+                        return Direct3D() ?? FileProblem("UnityPlayer.dll", "e661981f033e2f1d32db6e44d43c0e0c1783b4cb3115caf393e7722673473317");
                     case "EVE":
                     case "EveD3D11":
                         problem = ManagedContract.EveProblem(

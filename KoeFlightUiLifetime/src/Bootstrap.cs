@@ -40,7 +40,7 @@ namespace KoeFlightUiLifetime
             catch (Exception exception)
             {
                 harmony.UnpatchAll(Id);
-                UnityEngine.Debug.LogError("[KOE FlightUI] Disabled: " + exception.Message);
+                Debug.LogError("[KOE FlightUI] Disabled: " + exception.Message);
             }
             // The add-on runs once, so it is removed whether or not the patch succeeded.
             Destroy(this);

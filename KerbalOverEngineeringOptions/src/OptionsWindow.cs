@@ -35,8 +35,8 @@ namespace KerbalOverEngineering.Options
         public void Awake()
         {
             DontDestroyOnLoad(gameObject);
-            // Touches Settings before Load, presumably to make the config exist at
-            // Settings.ConfigPath before it is read.
+            // Touches Settings before Load, so that the config exists at Settings.ConfigPath
+            // before it is read.
             Settings.Enabled("Stock.ExhaustSync");
             Load();
             notices = ModVersionNotices.Collect();
@@ -210,7 +210,7 @@ namespace KerbalOverEngineering.Options
             var groups = Catalog.Features.Select(f => f.Group).Distinct().Where(Present).ToArray();
             GUILayout.BeginHorizontal();
             GUILayout.BeginVertical(GUILayout.Width(160));
-            foreach (string ownerGroup in groups) if (GUILayout.Toggle(selected == ownerGroup, ownerGroup, GUI.skin.button)) selected = ownerGroup;
+            foreach (string group in groups) if (GUILayout.Toggle(selected == group, group, GUI.skin.button)) selected = group;
             GUILayout.EndVertical();
             scroll = GUILayout.BeginScrollView(scroll);
             string notice;
